@@ -138,8 +138,7 @@ namespace Host
                     sb.Append(" | text \"" + t.VisibleText() + "\" font " + t.font + " size " + N(t.fontSize));
                     if (t.GlyphOffset() > 0.001f) sb.Append(" moved " + N(t.GlyphOffset()));
                 }
-                if (c is Graphic g) sb.Append(" | color " + g.color);
-                if (c is CanvasRenderer cr) sb.Append(" | alpha " + N(cr.GetAlpha()));
+                if (c is Graphic g) sb.Append(" | color " + g.color + " alpha " + N(g.canvasRenderer.GetAlpha()));
                 if (c is CanvasGroup cg) sb.Append(" | group alpha " + N(cg.alpha));
                 if (c is RawImage raw) sb.Append(" | uv " + raw.uvRect + (raw.texture ? " texture " + raw.texture.width + "x" + raw.texture.height : ""));
                 if (c is Behaviour b && c.GetType().Assembly != typeof(Component).Assembly) sb.Append(" | " + c.GetType().Name + (b.enabled ? "" : " (disabled)"));
