@@ -145,17 +145,14 @@ namespace RarityHUD
             if (!string.IsNullOrEmpty(wanted))
             {
                 foreach (var f in fonts)
-                    if (string.Equals(f.name, wanted, StringComparison.OrdinalIgnoreCase) && Taggable(f)) return f;
+                    if (string.Equals(f.name, wanted, StringComparison.OrdinalIgnoreCase)) return f;
                 if (warned.Add(wanted))
                     Plugin.Log.LogWarning("TextFx: font \"" + wanted + "\" not found, picking one automatically.");
             }
             foreach (var f in fonts)
-                if (Taggable(f) && (robot ? IsMono(f.name) : IsFancy(f.name))) return f;
+                if (robot ? IsMono(f.name) : IsFancy(f.name)) return f;
             return keep;
         }
-
-        // A quote or '>' in the name would break the <font="..."> tag.
-        private static bool Taggable(TMP_FontAsset f) => f && f.name.IndexOf('"') < 0 && f.name.IndexOf('>') < 0;
 
         private static bool Has(string name, params string[] words)
         {
@@ -217,10 +214,9 @@ namespace RarityHUD
             for (int i = 0; i < count && i < label.maxVisibleCharacters; i++)
             {
                 var ci = info.characterInfo[i];
-                if (!ci.isVisible || ci.materialReferenceIndex >= info.meshInfo.Length) continue;
+                if (!ci.isVisible) continue;
                 var v = info.meshInfo[ci.materialReferenceIndex].vertices;
                 int k = ci.vertexIndex;
-                if (v == null || k + 3 >= v.Length) continue;
 
                 var offset = Vector3.zero;
                 float scale = 1f;
