@@ -7,6 +7,7 @@ using Xunit;
 
 namespace RarityHUD.Tests
 {
+    [Collection("in-process")]
     public class LoadingTests
     {
         [Fact]
@@ -43,10 +44,9 @@ namespace RarityHUD.Tests
         [Fact]
         public void ThrowingFeatureIsRetriedThriceThenGivenUp()
         {
-            Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("rarityhud").FullName);
             var log = new StringWriter();
             Console.SetOut(log);
-            var game = new Host.Game();
+            var game = InProcess.Game;
             var harmony = new Harmony("tests");
             harmony.Patch(AccessTools.Method("RarityHUD.ChatHider:Attach"), postfix: new HarmonyMethod(typeof(LoadingTests), nameof(Throw)));
             foreach (string line in new[] { "player A", "stage", "wait 5" }) game.Execute(line);
