@@ -3,9 +3,14 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Xunit;
 
 namespace RarityHUD.Tests
 {
+    /// <summary>Tests that run the host in this process share the game's static state: they run alone, after the others.</summary>
+    [CollectionDefinition("in-process", DisableParallelization = true)]
+    public class InProcess { }
+
     /// <summary>Runs stubs/Host on a scenario in a fresh folder, as the start does, and reads what it printed.</summary>
     internal class HostRun
     {
