@@ -5,7 +5,7 @@ namespace RarityHUD.Tests
 {
     /// <summary>The one plug-in a test process may load, shared by the in-process tests, which
     /// this collection runs one at a time.</summary>
-    [CollectionDefinition("in-process")]
+    [CollectionDefinition("in-process", DisableParallelization = true)]
     public class InProcess
     {
         private static Host.Game game;
