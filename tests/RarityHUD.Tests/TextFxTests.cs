@@ -65,23 +65,15 @@ namespace RarityHUD.Tests
         }
     }
 
-    [CollectionDefinition("TextFx in process", DisableParallelization = true)]
-    public class InProcess { }
-
-    // Markup no boss name can carry. Runs after the parallel tests, in the plug-in they loaded (or loads it).
-    [Collection("TextFx in process")]
+    // Markup no boss name can carry, on a label of the test's own in the one plug-in this process loads.
+    [Collection("in-process")]
     public class TextFxMarkupTests
     {
         [Fact]
         public void SpansCountVisibleCharsRunOpenToTheEndAndTextRevealsAtItsRate()
         {
-            Type plugin = Type.GetType("RarityHUD.Plugin, RarityHUD");
-            if (plugin.GetField("TextEffectSpeed", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null) == null)
-            {
-                Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("rarityhud").FullName);
-                new Host.Game();
-            }
-            Type type = plugin.Assembly.GetType("RarityHUD.TextFx");
+            InProcess.Game.Execute("frame");
+            Type type = Type.GetType("RarityHUD.TextFx, RarityHUD");
             var label = new GameObject("Fx", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
             object fx = label.gameObject.AddComponent(type);
             type.GetMethod("Bind").Invoke(fx, new[] { label });
