@@ -131,6 +131,7 @@ namespace Host
                 if (c is RectTransform rt && rt.placed)
                 {
                     sb.Append(" | pos " + rt.anchoredPosition + " size " + rt.rect.size);
+                    if (rt.anchorMin == rt.anchorMax && rt.anchorMin != new Vector2(0.5f, 0.5f)) sb.Append(" anchor " + rt.anchorMin);
                     if (rt.localScale != Vector3.one) sb.Append(" scale " + N(rt.localScale.x));
                 }
                 if (c is TMP_Text t)

@@ -85,8 +85,8 @@ public class StatsPanelTests
     public void OwnListAtTheSideWithScaleAndOpacity()
     {
         var run = new HostRun("player A\nstage\nwait 0.2\ndump\n" + Set + "Side Left\nkey F7\nframe\ndump\n",
-            "[2. Stats Panel]\nInsideObjectives = false\nSide = Right\nEdgePadding = 40\nScale = 1.5\nOpacity = 0.5\n");
-        Assert.Equal(new[] { "(-40, 0) size (270, 100) scale 1.5 | StatsPanel | group alpha 0.5", "(40, 0) size (270, 100) scale 1.5 | StatsPanel | group alpha 0" },
+            "[2. Stats Panel]\nInsideObjectives = false\nSide = Right\nVerticalPosition = 0.3\nEdgePadding = 40\nScale = 1.5\nOpacity = 0.5\n");
+        Assert.Equal(new[] { "(-40, 0) size (270, 100) anchor (1, 0.3) scale 1.5 | StatsPanel | group alpha 0.5", "(40, 0) size (270, 100) anchor (0, 0.3) scale 1.5 | StatsPanel | group alpha 0" },
             run.Dumps.Select(d => Regex.Match(d, "\n    RarityHUD_StatsPanel \\| pos (.*)\n      Header\n").Groups[1].Value));
     }
 }
