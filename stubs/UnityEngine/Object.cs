@@ -267,9 +267,6 @@ namespace UnityEngine
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         public const float FrameSeconds = 1f / 60f;
 
-        /// <summary>Root objects of the scene, in order.</summary>
-        public static GameObject[] Roots => roots.Select(t => t.gameObject).ToArray();
-
         internal static void Send(Behaviour b, string message)
         {
             Type type = b.GetType();
