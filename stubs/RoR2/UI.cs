@@ -191,12 +191,8 @@ namespace RoR2.UI
         /// <summary>Builds the HUD as the game's prefab has it, then wakes it.</summary>
         public static HUD Create(CharacterMaster viewer)
         {
-            var root = new GameObject("HUDSimple(Clone)", typeof(RectTransform));
+            GameObject root = Stretch("HUDSimple(Clone)", null).gameObject;
             root.SetActive(false);
-            var rootRt = (RectTransform)root.transform;
-            rootRt.anchorMin = Vector2.zero;
-            rootRt.anchorMax = Vector2.one;
-            rootRt.sizeDelta = Vector2.zero;
             var hud = root.AddComponent<HUD>();
             hud.canvas = root.AddComponent<Canvas>();
             hud.targetMaster = viewer;
