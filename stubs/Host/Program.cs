@@ -1,5 +1,5 @@
 // The start: does the BepInEx loader's part (loads RarityHUD.dll) and the game's part from typed
-// commands, one a line, as ../../../shared/HOST.md describes. The game's own behaviour lives in the
+// commands, one a line, as README.md describes. The game's own behaviour lives in the
 // RoR2 stand-in; this only reads commands, calls it and prints what the HUD shows.
 using System;
 using System.Globalization;
