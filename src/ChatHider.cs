@@ -25,7 +25,7 @@ namespace RarityHUD
         private bool shown;            // double-press toggled it open
         private bool wasHidden;        // for putting the alphas back when shown
 
-        private void OnEnable() { Chat.onChatChanged += MarkDirty; }
+        private void OnEnable() { Chat.onChatChanged += MarkDirty; graphicsDirty = true; }
         private void OnDisable() { Chat.onChatChanged -= MarkDirty; }
         private void MarkDirty() { graphicsDirty = true; }
 

@@ -19,7 +19,7 @@ namespace RarityHUD
             /// key is the Time.time of the hit, value its damage.
             /// </summary>
             public readonly Queue<KeyValuePair<float, float>> Hits = new Queue<KeyValuePair<float, float>>();
-            public float Sum;
+            public double Sum;
         }
 
         static readonly Dictionary<CharacterMaster, Window> windows = new Dictionary<CharacterMaster, Window>();
@@ -141,7 +141,7 @@ namespace RarityHUD
             Expire(w, Time.time - window);
             // 3000 damage within a 5 s window gives 600 DPS. The Max guards against a slightly
             // negative Sum from float drift.
-            return Mathf.Max(0f, w.Sum) / window;
+            return Mathf.Max(0f, (float)w.Sum) / window;
         }
 
         static void Prune()

@@ -332,6 +332,7 @@ namespace RarityHUD
             Plugin.StatsList.SettingChanged += OnRowsConfigChanged;
             Plugin.StatsShortNames.SettingChanged += OnRowsConfigChanged;
             Plugin.StatsColorByType.SettingChanged += OnRowsConfigChanged;
+            Plugin.StatsValueColor.SettingChanged += OnRowsConfigChanged;
             Plugin.StatsTextScale.SettingChanged += OnRowsConfigChanged;
             Plugin.DpsEnabled.SettingChanged += OnRowsConfigChanged;
             Plugin.DpsWindow.SettingChanged += OnRowsConfigChanged;
@@ -349,6 +350,7 @@ namespace RarityHUD
             Plugin.StatsList.SettingChanged -= OnRowsConfigChanged;
             Plugin.StatsShortNames.SettingChanged -= OnRowsConfigChanged;
             Plugin.StatsColorByType.SettingChanged -= OnRowsConfigChanged;
+            Plugin.StatsValueColor.SettingChanged -= OnRowsConfigChanged;
             Plugin.StatsTextScale.SettingChanged -= OnRowsConfigChanged;
             Plugin.DpsEnabled.SettingChanged -= OnRowsConfigChanged;
             Plugin.DpsWindow.SettingChanged -= OnRowsConfigChanged;

@@ -42,7 +42,7 @@ namespace Host
 
         public void Execute(string line)
         {
-            string[] a = Regex.Matches(line.Split('#')[0], "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToArray();
+            string[] a = Regex.Matches(line, "\"([^\"]*)\"|#.*|\\S+").TakeWhile(m => m.Value[0] != '#').Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToArray();
             if (a.Length == 0) return;
             try { Run(a); }
             catch (Exception e) { Console.WriteLine("error: " + line.Trim() + ": " + e.Message); }

@@ -1,4 +1,5 @@
 using System.Linq;
+using RoR2.UI;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -41,6 +42,24 @@ namespace RarityHUD.Tests
         {
             var run = new HostRun(Start + "chat late\nframe\ndump\n" + Double);
             Assert.Equal(new[] { "hi:0, yo:0", "hi:0, yo:0, late:0", "hi:1, yo:1, late:1" }, Chat(run));
+        }
+    }
+
+    [Collection("in-process")]
+    public class ChatHiderInProcessTests
+    {
+        [Fact]
+        public void LineArrivingWhileHudIsOffIsHiddenWhenItIsBack()
+        {
+            var game = InProcess.Game;
+            foreach (string l in new[] { "player Cy", "stage", "chat hi", "frame" }) game.Execute(l);
+            HUD hud = HUD.readOnlyInstanceList.Single();
+            hud.mainContainer.SetActive(false);
+            game.Execute("chat away");
+            hud.mainContainer.SetActive(true);
+            game.Execute("frame");
+            Assert.Contains(hud.chatBox.lines, l => l.text == "away");
+            Assert.All(hud.chatBox.lines, l => Assert.Equal(0f, l.canvasRenderer.GetAlpha()));
         }
     }
 }

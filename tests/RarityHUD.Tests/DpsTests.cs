@@ -40,14 +40,14 @@ namespace RarityHUD.Tests
         public void NumbersFallToZeroAfterTheWindowWhenDisabledAndAtRunEnd()
         {
             var run = new HostRun("player A\nenemy E\nstage\nhit A E 100000000\nwait 0.3\ndump\nwait 0.7\n"
-                // beside 1e8 the 3s are lost in the float sum, so once 1e8 and one 3 leave the window
-                // the sum is -3 with a hit still queued: the row must not go below 0
+                // beside 1e8 a float sum would lose the 3s; once 1e8 and one 3 leave the window the
+                // 3 still queued shows: 0.6, "1"
                 + "hit A E 3\nwait 1\nhit A E 3\nwait 4.5\ndump\n"
                 // once the window is empty the sum restarts from 0
                 + "wait 1\nhit A E 10\nwait 0.3\ndump\n"
                 + "set \"3. DPS\" Enabled false\nframe\nset \"3. DPS\" Enabled true\nwait 0.3\ndump\n"
                 + "hit A E 10\nwait 0.3\ndump\nrunend\nwait 0.3\ndump\n");
-            Assert.Equal(new[] { "20.0M", "0", "2", "0", "2", "0" }, run.Dumps.Select(Row));
+            Assert.Equal(new[] { "20.0M", "1", "2", "0", "2", "0" }, run.Dumps.Select(Row));
         }
 
         [Fact]

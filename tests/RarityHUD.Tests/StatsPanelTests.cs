@@ -35,11 +35,11 @@ public class StatsPanelTests
             + "stat A crit 1\nstat A armor 10\nwait 0.2\ndump\nwait 2\ndump\nwait 0.5\ndump\nstat A damage 21\nwait 0.2\ndump\n").Dumps.Select(Marks));
     }
 
-    /// <summary>DPS leads only when first, goes when off; labels repeat; bad names, colours skipped.</summary>
+    /// <summary>DPS leads only when first, goes when off; labels repeat; bad names, colours skipped; ValueColor live.</summary>
     [Fact]
     public void RowsFollowLinesWithGroupLabelsAndDpsLeadOnlyFirst()
     {
-        var run = new HostRun("player A\nstage\nwait 0.3\ndump\nset \"3. DPS\" Enabled false\nwait 0.2\ndump\n",
+        var run = new HostRun("player A\nstage\nwait 0.3\ndump\nset \"3. DPS\" Enabled false\nwait 0.2\ndump\n" + Set + "ValueColor \"#00ff00\"\nwait 0.2\ndump\n",
             "[2. Stats Panel]\nLines = Damage,Armor,Bogus,Crit,DPS,Luck\nColorByType = false\nValueColor = nonsense\n");
         Assert.Contains("[Warning:RarityHUD] Stats: unknown stat 'Bogus' ignored.", run.Output);
         string rows = "OFFENSE; Damage; 12.0; SURVIVAL & MOBILITY; Armor; 20 (17% reduction); OFFENSE; Crit; 1%; ";
@@ -47,6 +47,7 @@ public class StatsPanelTests
         Assert.DoesNotContain(" Divider |", run.Dumps[0]);
         Assert.Equal(5, Regex.Matches(run.Dumps[0], "#FF6B6BFF").Count);
         Assert.Equal(rows + "RUN; Luck; 0", Shown(run.Dumps[1]));
+        Assert.Equal(4, Regex.Matches(run.Dumps[2], "#00FF00FF").Count);
     }
 
     /// <summary>Classic's texts win over ShortNames off; Compact has no labels; both live.</summary>
