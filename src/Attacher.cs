@@ -1,14 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using RoR2;
 using RoR2.UI;
 using UnityEngine;
-using UnityEngine.UI;
-using TMPro;
-using BepInEx.Configuration;
-using AC = UnityEngine.AnimationCurve;
-
 
 namespace RarityHUD
 {

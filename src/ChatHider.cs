@@ -4,10 +4,6 @@ using RoR2;
 using RoR2.UI;
 using UnityEngine;
 using UnityEngine.UI;
-using TMPro;
-using BepInEx.Configuration;
-using AC = UnityEngine.AnimationCurve;
-
 
 namespace RarityHUD
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using RoR2;
-using RoR2.UI;
-using UnityEngine;
 
 namespace RarityHUD
 {

@@ -1,5 +1,4 @@
 using System;
-using RoR2;
 
 namespace RarityHUD
 {

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using RoR2;
 using RoR2.UI;
-using RoR2.Stats;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

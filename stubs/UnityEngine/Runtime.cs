@@ -148,9 +148,6 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
             new Sprite { texture = texture, rect = rect, border = border };
     }
-
-    /// <summary>Named by the plug-in's usings only.</summary>
-    public class AnimationCurve { }
 }
 
 namespace UnityEngine.Rendering
