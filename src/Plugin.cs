@@ -83,9 +83,9 @@ namespace RarityHUD
         internal static ConfigEntry<float> DpsOverheadHeight;
         internal static ConfigEntry<float> DpsOverheadMaxDistance;
         internal static ConfigEntry<float> TextEffectSpeed;
-        // ---- Config: mascot text ----
-        internal static ConfigEntry<string> MascotRobotFont;
-        internal static ConfigEntry<string> MascotFancyFont;
+        // ---- Config: boss name fonts ----
+        internal static ConfigEntry<string> RobotFont;
+        internal static ConfigEntry<string> FancyFont;
 
         public enum FriendDpsMode
         {
@@ -192,8 +192,8 @@ namespace RarityHUD
             // This entry and the two font entries below are declared with other groups but are
             // bound into the "4. Chat" section.
             TextEffectSpeed = Config.Bind("4. Chat", "TextEffectSpeed", 0.45f, new ConfigDescription("How fast the animated boss names move. 1 = original speed.", new AcceptableValueRange<float>(0.1f, 2f)));
-            MascotRobotFont = Config.Bind("4. Chat", "RobotFont", "", "Font used for {robot} text. Empty = pick a monospace font automatically. Available font names are listed in the BepInEx log.");
-            MascotFancyFont = Config.Bind("4. Chat", "FancyFont", "", "Font used for {fancy} text. Empty = pick automatically. Available font names are listed in the BepInEx log.");
+            RobotFont = Config.Bind("4. Chat", "RobotFont", "", "Font used for {robot} text. Empty = pick a monospace font automatically. Available font names are listed in the BepInEx log.");
+            FancyFont = Config.Bind("4. Chat", "FancyFont", "", "Font used for {fancy} text. Empty = pick automatically. Available font names are listed in the BepInEx log.");
 
 			// Instance, Log and every config entry are set by this point, ahead of the Init calls.
 			ItemSorter.Init();
@@ -332,7 +332,7 @@ namespace RarityHUD
         /// </summary>
         [HarmonyPostfix]
         [HarmonyPatch(typeof(RoR2.UI.HUD), "Awake")]
-        private static void AttachStatsPanel(RoR2.UI.HUD __instance)
+        private static void AttachToNewHud(RoR2.UI.HUD __instance)
         {
             Attacher.AttachAll(__instance);
         }

@@ -21,7 +21,7 @@ namespace RarityHUD
         private struct Open { public string Word; public int Span; public bool Tagged; }
 
         private static bool listed;
-        private static TMP_FontAsset keep;
+        private static TMP_FontAsset fallbackFont;
         private static readonly HashSet<string> warned = new HashSet<string>();
         private static readonly System.Random rng = new System.Random();
 
@@ -36,10 +36,10 @@ namespace RarityHUD
         public float CharsPerSecond = 40f;
 
         // Logs the loaded fonts once per process, so users can pick one in the config.
-        // Remembers the passed font as the one to keep when no font fits.
+        // Remembers the passed font as the fallback when no font fits.
         public static void ScanFonts(TMP_FontAsset passed)
         {
-            keep = passed;
+            fallbackFont = passed;
             if (listed) return;
             listed = true;
             var names = new List<string>();
@@ -136,11 +136,11 @@ namespace RarityHUD
             return -1;
         }
 
-        // The configured font by name, else one judged by its name, else the font to keep.
+        // The configured font by name, else one judged by its name, else the fallback font.
         // Read on every pick, so a config change applies to the next bubble.
         private static TMP_FontAsset Pick(bool robot)
         {
-            string wanted = (robot ? Plugin.MascotRobotFont.Value : Plugin.MascotFancyFont.Value)?.Trim();
+            string wanted = (robot ? Plugin.RobotFont.Value : Plugin.FancyFont.Value)?.Trim();
             var fonts = Resources.FindObjectsOfTypeAll<TMP_FontAsset>();
             if (!string.IsNullOrEmpty(wanted))
             {
@@ -151,7 +151,7 @@ namespace RarityHUD
             }
             foreach (var f in fonts)
                 if (robot ? IsMono(f.name) : IsFancy(f.name)) return f;
-            return keep;
+            return fallbackFont;
         }
 
         private static bool Has(string name, params string[] words)
