@@ -279,8 +279,8 @@ internal class BossBubbles : MonoBehaviour
     private bool Corners(Component c, out Vector2 min, out Vector2 max)
     {
         min = max = default;
-        if (!(c ? c.transform as RectTransform : null)) return false;
-        var rt = (RectTransform)c.transform;
+        var rt = c ? c.transform as RectTransform : null;
+        if (!rt) return false;
         if (!rt.gameObject.activeInHierarchy) return false;
         var corners = new Vector3[4];
         rt.GetWorldCorners(corners);

@@ -144,31 +144,29 @@ namespace RarityHUD
                 if (!master) continue;
                 // players show their credited DPS, other allies their own
                 bool showTeam = master.playerCharacterMasterController;
+                // one label per card, created on first sight and kept until the card or label
+                // is destroyed.
+                if (!cardLabels.TryGetValue(card, out var label))
                 {
-                    // one label per card, created on first sight and kept until the card or label
-                    // is destroyed.
-                    if (!cardLabels.TryGetValue(card, out var label))
-                    {
-                        label = MakeLabel(card.transform, "RarityHUD_Dps", 18f);
-                        // the card's own name font wins over the HUD template font.
-                        if (card.nameLabel) label.font = card.nameLabel.font;
-                        var r = label.rectTransform;
-                        // anchored to the card's right edge and pivoted on its left, so the label
-                        // starts 8 px right of the card, vertically centered.
-                        r.anchorMin = r.anchorMax = new Vector2(1f, 0.5f);
-                        r.pivot = new Vector2(0f, 0.5f);
-                        r.anchoredPosition = new Vector2(8f, 0f);
-                        r.sizeDelta = new Vector2(120f, 24f);
-                        label.alignment = TextAlignmentOptions.MidlineLeft;
-                        cardLabels[card] = label;
-                    }
-
-                    // GetDps may include minion damage credited to the player, GetOwnDps never
-                    // does.
-                    float dps = showTeam ? DpsTracker.GetDps(master) : DpsTracker.GetOwnDps(master);
-                    if (!label.gameObject.activeSelf) label.gameObject.SetActive(true);
-                    SetText(label, DpsTracker.Format(dps) + " DPS");
+                    label = MakeLabel(card.transform, "RarityHUD_Dps", 18f);
+                    // the card's own name font wins over the HUD template font.
+                    if (card.nameLabel) label.font = card.nameLabel.font;
+                    var r = label.rectTransform;
+                    // anchored to the card's right edge and pivoted on its left, so the label
+                    // starts 8 px right of the card, vertically centered.
+                    r.anchorMin = r.anchorMax = new Vector2(1f, 0.5f);
+                    r.pivot = new Vector2(0f, 0.5f);
+                    r.anchoredPosition = new Vector2(8f, 0f);
+                    r.sizeDelta = new Vector2(120f, 24f);
+                    label.alignment = TextAlignmentOptions.MidlineLeft;
+                    cardLabels[card] = label;
                 }
+
+                // GetDps may include minion damage credited to the player, GetOwnDps never
+                // does.
+                float dps = showTeam ? DpsTracker.GetDps(master) : DpsTracker.GetOwnDps(master);
+                if (!label.gameObject.activeSelf) label.gameObject.SetActive(true);
+                SetText(label, DpsTracker.Format(dps) + " DPS");
             }
             // emptied so the list holds no card references between scans.
             cardScratch.Clear();
@@ -255,7 +253,7 @@ namespace RarityHUD
                     overheadRoot, sp, worldCam, out Vector2 lp)) continue;
                 label.rectTransform.anchoredPosition = lp;
                 // text only every TextInterval, on creation, or when reshown
-                if (retext || created || label.gameObject.activeSelf != true)
+                if (retext || created || !label.gameObject.activeSelf)
                     SetText(label, DpsTracker.Format(DpsTracker.GetDps(master)) + " DPS");
 
                 // closer players get larger labels, clamped

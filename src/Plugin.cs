@@ -195,8 +195,8 @@ namespace RarityHUD
             RobotFont = Config.Bind("4. Chat", "RobotFont", "", "Font used for {robot} text. Empty = pick a monospace font automatically. Available font names are listed in the BepInEx log.");
             FancyFont = Config.Bind("4. Chat", "FancyFont", "", "Font used for {fancy} text. Empty = pick automatically. Available font names are listed in the BepInEx log.");
 
-			// Instance, Log and every config entry are set by this point, ahead of the Init calls.
-			ItemSorter.Init();
+            // Instance, Log and every config entry are set by this point, ahead of the Init calls.
+            ItemSorter.Init();
             DpsTracker.Init();
 
             // PatchAll comes after every Bind because the patched methods read these entries'

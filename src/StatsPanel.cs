@@ -583,55 +583,55 @@ namespace RarityHUD
 
         void UpdateInner()
         {
-        if (Plugin.ToggleKey.Value.IsDown()) userHidden = !userHidden;
+            if (Plugin.ToggleKey.Value.IsDown()) userHidden = !userHidden;
 
-        var body = hud && hud.targetBodyObject ? hud.targetBodyObject.GetComponent<CharacterBody>() : null;
-        bool show = Plugin.StatsEnabled.Value && !userHidden && body;
-        group.alpha = show ? Plugin.StatsOpacity.Value : 0f;
+            var body = hud && hud.targetBodyObject ? hud.targetBodyObject.GetComponent<CharacterBody>() : null;
+            bool show = Plugin.StatsEnabled.Value && !userHidden && body;
+            group.alpha = show ? Plugin.StatsOpacity.Value : 0f;
 
-        // Vanilla rebuilds that container every so often, pushing us out from
-        // under the text; reclaim the last slot (non-allocating) and keep the
-        // container shown while we're there.
-        if (embedded)
-        {
-            if (transform.GetSiblingIndex() != transform.parent.childCount - 1)
-                transform.SetAsLastSibling();
-            // Alpha alone would still take up room in the objective column, so the header row and
-            // rows are switched off while hidden. This is only done when the state actually
-            // changes.
-            if (header.transform.parent.gameObject.activeSelf != show)
+            // Vanilla rebuilds that container every so often, pushing us out from
+            // under the text; reclaim the last slot (non-allocating) and keep the
+            // container shown while we're there.
+            if (embedded)
             {
-                header.transform.parent.gameObject.SetActive(show);
-                rowContainer.gameObject.SetActive(show);
+                if (transform.GetSiblingIndex() != transform.parent.childCount - 1)
+                    transform.SetAsLastSibling();
+                // Alpha alone would still take up room in the objective column, so the header row and
+                // rows are switched off while hidden. This is only done when the state actually
+                // changes.
+                if (header.transform.parent.gameObject.activeSelf != show)
+                {
+                    header.transform.parent.gameObject.SetActive(show);
+                    rowContainer.gameObject.SetActive(show);
+                }
             }
-        }
-        if (!show) return;
+            if (!show) return;
 
-        // A different body (respawn or a new target) polls at once with reset, so every baseline
-        // is re-taken and switching bodies never shows a change marker.
-        bool fresh = body != lastBody;
-        lastBody = body;
-        // Unscaled time keeps polling at about 10 per second even when the game's time scale is
-        // zero.
-        pollTimer -= Time.unscaledDeltaTime;
-        if (fresh || pollTimer <= 0f)
-        {
-            pollTimer = 0.1f;
-            foreach (var r in rows) Poll(r, body, fresh);
-        }
+            // A different body (respawn or a new target) polls at once with reset, so every baseline
+            // is re-taken and switching bodies never shows a change marker.
+            bool fresh = body != lastBody;
+            lastBody = body;
+            // Unscaled time keeps polling at about 10 per second even when the game's time scale is
+            // zero.
+            pollTimer -= Time.unscaledDeltaTime;
+            if (fresh || pollTimer <= 0f)
+            {
+                pollTimer = 0.1f;
+                foreach (var r in rows) Poll(r, body, fresh);
+            }
 
-        float fade = Mathf.Max(0.1f, Plugin.DeltaDuration.Value);
-        foreach (var r in rows)
-        {
-            if (r.DeltaTimer <= 0f) continue;
-            r.DeltaTimer -= Time.unscaledDeltaTime;
-            // Alpha is the remaining time over 40% of the duration, clamped to 1, so the marker
-            // stays fully opaque for the first 60% and fades over the last 40%. For example,
-            // DeltaDuration 2 gives full opacity for 1.2 s, then a 0.8 s fade.
-            var c = r.Delta.color; c.a = Mathf.Clamp01(r.DeltaTimer / (fade * 0.4f));
-            r.Delta.color = c;
-            if (r.DeltaTimer <= 0f) { r.Delta.text = ""; r.PendingDelta = 0; }
-        }
+            float fade = Mathf.Max(0.1f, Plugin.DeltaDuration.Value);
+            foreach (var r in rows)
+            {
+                if (r.DeltaTimer <= 0f) continue;
+                r.DeltaTimer -= Time.unscaledDeltaTime;
+                // Alpha is the remaining time over 40% of the duration, clamped to 1, so the marker
+                // stays fully opaque for the first 60% and fades over the last 40%. For example,
+                // DeltaDuration 2 gives full opacity for 1.2 s, then a 0.8 s fade.
+                var c = r.Delta.color; c.a = Mathf.Clamp01(r.DeltaTimer / (fade * 0.4f));
+                r.Delta.color = c;
+                if (r.DeltaTimer <= 0f) { r.Delta.text = ""; r.PendingDelta = 0; }
+            }
         }
 
         string Text(StatDef d, float v)
