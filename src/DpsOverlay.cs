@@ -199,7 +199,7 @@ namespace RarityHUD
 
             // the viewed player gets no label, an overlay canvas takes no camera
             Canvas canvas = hud.canvas;
-            Camera worldCam = canvas && canvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null;
+            Camera uiCam = canvas && canvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null;
             CharacterMaster targetMaster = hud.targetMaster;
 
             Vector3 cp = cam.transform.position;
@@ -250,7 +250,7 @@ namespace RarityHUD
                 // on failure the player is not marked seen, so the label gets hidden below, a
                 // freshly created one included.
                 if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(
-                    overheadRoot, sp, worldCam, out Vector2 lp)) continue;
+                    overheadRoot, sp, uiCam, out Vector2 lp)) continue;
                 label.rectTransform.anchoredPosition = lp;
                 // text only every TextInterval, on creation, or when reshown
                 if (retext || created || !label.gameObject.activeSelf)
