@@ -562,8 +562,7 @@ namespace RarityHUD
             {
                 // Name flexes, value/delta hug the right edge: columns line up
                 // however long the names get.
-                var nameGo = row.Name.gameObject;
-                nameGo.AddComponent<LayoutElement>().flexibleWidth = 1;
+                row.Name.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1;
                 row.Value.alignment = TextAlignmentOptions.MidlineRight;
                 var le = row.Delta.gameObject.AddComponent<LayoutElement>();
                 // For example, row size 17 gives 57.8 px. The width is reserved even when no
